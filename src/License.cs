@@ -150,7 +150,10 @@ static class ViewerLicense {
         const uint provider = 0x52_53_4D_42; // RSMB
         // Called with a null buffer, this returns the required size. Anything under the 8-byte
         // header or over 1 MiB is treated as unreadable.
-        var length = GetSystemFirmwareTable(provider, 0, null, 0);
+        uint length;
+        // Where the Windows call is not there, the firmware data counts as unreadable.
+        try { length = GetSystemFirmwareTable(provider, 0, null, 0); }
+        catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { return null; }
         if (length < 8 || length > 1_048_576) return null;
         var buffer = new byte[length];
         // A size mismatch on the second call means the data changed or the read failed.
@@ -226,7 +229,7 @@ static class ViewerLicense {
                 TrialState.Active when active => $"الوقت المتبقي من التجربة: {Math.Ceiling(trial.Remaining.TotalHours):0} ساعة.",
                 TrialState.Expired or TrialState.Active => "انتهت التجربة المجانية. اشترِ رخصة للمشاهدة أو التحكم.",
                 _ => "اتصل بالإنترنت للتحقق من حالة التجربة المجانية." };
-            trialButton.Text = active ? "متابعة التجربة" : trial.State == TrialState.Unknown ? "التحقق من التجربة" : "ابدأ التجربة المجانية";
+            trialButton.Text = active ? "متابعة التجربة" : trial.State == TrialState.Unavailable ? "التحقق من التجربة" : "ابدأ التجربة المجانية";
             // Hidden once expired, or when Active time has run out.
             trialButton.Visible = !paid && MachineId is not null && trial.State != TrialState.Expired &&
                 (trial.State != TrialState.Active || active);
@@ -283,7 +286,7 @@ static class ViewerLicense {
         window.Shown += async (_, _) =>
         {
             // Silently check the trial state when the dialog opens, unless already licensed.
-            if (!paid && MachineId is not null && trial.State == TrialState.Unknown)
+            if (!paid && MachineId is not null && trial.State == TrialState.Unavailable)
                 await CheckTrialAsync(false);
         };
         window.FormClosed += (_, _) => lifetime.Cancel();

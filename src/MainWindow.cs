@@ -31,7 +31,7 @@ internal sealed class MainWindow : Form
     /// metadata exists.
     /// </summary>
     private static string CodeAddress => SessionCode.Address(RelayAddress ?? throw new InvalidOperationException("عنوان الوسيط غير مضبوط | Relay address is missing"));
-    private static bool IsAdministrator()
+    internal static bool IsAdministrator()
     {
         using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
         return new System.Security.Principal.WindowsPrincipal(identity)
@@ -362,8 +362,8 @@ internal sealed class MainWindow : Form
         using var handshake = CancellationTokenSource.CreateLinkedTokenSource(token);
         handshake.CancelAfter(TimeSpan.FromSeconds(20));
         using var tls = code is null
-            ? await Wire.OpenTls(connection, reconnectSecret!, server: true, handshake.Token, reconnection: true)
-            : await SessionCode.OpenSecureSession(connection, code, server: true, handshake.Token, true);
+            ? await Wire.OpenTls(connection, reconnectSecret!, host: true, handshake.Token, supportsAudio: true)
+            : await SessionCode.OpenSecureSession(connection, code, host: true, handshake.Token, true);
         // Continuations run asynchronously, so the rest of Share does not run inline inside the
         // Approve click handler.
         approval = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -409,7 +409,7 @@ internal sealed class MainWindow : Form
             // The approval is written only after audio start-up is known, so its audio flag
             // matches what will actually be sent.
             await Wire.WriteApproval(tls, mode, resolution.Minimum, resolution.Maximum, token,
-                acceptsAudio: tls.SupportsAudio, audio: sendSound, nextTicket: nextTicket);
+                includesExtras: tls.SupportsAudio, audio: sendSound, reconnect: nextTicket);
             sentApproval = true;
             sessionClock.Start();
             // Screen capture runs off the UI thread.
@@ -691,8 +691,8 @@ internal sealed class MainWindow : Form
         using var handshake = CancellationTokenSource.CreateLinkedTokenSource(token);
         handshake.CancelAfter(TimeSpan.FromSeconds(20));
         using var tls = code is null
-            ? await Wire.OpenTls(connection, invite.Secret, server: false, handshake.Token, reconnecting)
-            : await SessionCode.OpenSecureSession(connection, code, server: false, handshake.Token, true);
+            ? await Wire.OpenTls(connection, invite.Secret, host: false, handshake.Token, reconnecting)
+            : await SessionCode.OpenSecureSession(connection, code, host: false, handshake.Token, true);
         status.Text = "في انتظار موافقة صديقك | Waiting for your friend's approval";
         // Calling CancelAfter again on the same source restarts its timer. This gives 65 seconds
         // from now for the approval, a little more than the sharer's 60-second decision window.

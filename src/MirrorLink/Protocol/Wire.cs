@@ -198,8 +198,13 @@ internal static class Wire
         /// Synchronous TLS calls run on the thread pool. The token only stops a call that has not
         /// started yet.
         /// </summary>
-        public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken token = default) => new(Task.Run(() => inner.Read(buffer.Span), token));
-        public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken token = default) => new(Task.Run(() => inner.Write(buffer.Span), token));
+        public ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken token = default) => new(Task.Run(() => inner.Read(buffer.Span), token));
+        public ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken token = default) => new(Task.Run(() => inner.Write(buffer.Span), token));
+        /// <summary>
+        /// Without these, net48's BeginRead/BeginWrite make a write wait for a pending read.
+        /// </summary>
+        public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken token) => ReadAsync(buffer.AsMemory(offset, count), token).AsTask();
+        public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken token) => WriteAsync(buffer.AsMemory(offset, count), token).AsTask();
         protected override void Dispose(bool disposing)
         {
             if (disposing)
@@ -267,7 +272,7 @@ internal static class Wire
         public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
         public override void SetLength(long value) => throw new NotSupportedException();
         public override void Flush() { }
-        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken token = default)
+        public async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken token = default)
         {
             // An empty buffer returns 0 at once, without waiting on the socket.
             if (buffer.IsEmpty) return 0;
@@ -285,7 +290,9 @@ internal static class Wire
         /// <summary>
         /// Each write goes out as one complete binary message, so Flush has nothing to do.
         /// </summary>
-        public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken token = default) => socket.SendAsync(buffer, WebSocketMessageType.Binary, true, token);
+        public ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken token = default) => socket.SendAsync(buffer, WebSocketMessageType.Binary, true, token);
+        public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken token) => ReadAsync(buffer.AsMemory(offset, count), token).AsTask();
+        public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken token) => WriteAsync(buffer.AsMemory(offset, count), token).AsTask();
         /// <summary>
         /// The synchronous forms exist for BouncyCastle's blocking stream calls.
         /// </summary>
