@@ -72,17 +72,19 @@ internal static class SystemAudio {
     /// </summary>
     public static async Task Play(ChannelReader<byte[]> reader, Action ended, CancellationToken token) {
         var buffer = new BufferedWaveProvider(Format) { BufferDuration = TimeSpan.FromSeconds(1), DiscardOnBufferOverflow = true };
-        WasapiOut output;
+        WasapiOut? output = null;
         try {
             output = new WasapiOut();
+            output.PlaybackStopped += (_, e) => { if (e.Exception is not null) ended(); };
             output.Init(buffer);
             output.Play();
         } catch (Exception) {
+            // A device that was opened but could not start is released as well.
+            output?.Dispose();
             ended();
             return;
         }
         using (output) {
-            output.PlaybackStopped += (_, e) => { if (e.Exception is not null) ended(); };
             try {
                 await foreach (var packet in reader.ReadAllAsync(token))
                     buffer.AddSamples(packet, 0, packet.Length);
