@@ -9,7 +9,7 @@ internal static class Desktop {
     private const int MinimizeCommand = 6; // SW_MINIMIZE
 
     [DllImport("user32.dll")]
-    private static extern IntPtr GetForegroundWindow();
+    internal static extern IntPtr GetForegroundWindow();
 
     [DllImport("user32.dll")]
     private static extern bool ShowWindow(IntPtr window, int command);

@@ -160,7 +160,7 @@ internal static class InputDiagnostics {
             privilege = "تعذر معرفة صلاحيات البرنامج.";
         }
         try {
-            GetWindowThreadProcessId(GetForegroundWindow(), out uint process);
+            GetWindowThreadProcessId(Desktop.GetForegroundWindow(), out uint process);
             IntPtr handle = OpenProcess(QueryLimitedInformation, false, process);
             if (handle == IntPtr.Zero)
                 return privilege + "\r\nالنافذة الأمامية تخص برنامجًا لا يمكن الاستعلام عنه (قد يعمل بصلاحيات أعلى).";
@@ -170,9 +170,6 @@ internal static class InputDiagnostics {
             return privilege + "\r\nتعذر فحص النافذة الأمامية على هذا الجهاز.";
         }
     }
-
-    [DllImport("user32.dll")]
-    private static extern IntPtr GetForegroundWindow();
 
     [DllImport("user32.dll")]
     private static extern uint GetWindowThreadProcessId(IntPtr window, out uint process);
