@@ -113,7 +113,10 @@ static class ViewerLicense {
     /// </summary>
     private static DateOnly CairoToday()
     {
-        var zone = TimeZoneInfo.FindSystemTimeZoneById("Egypt Standard Time");
+        TimeZoneInfo zone;
+        // Mono knows the zone only by its IANA id.
+        try { zone = TimeZoneInfo.FindSystemTimeZoneById("Egypt Standard Time"); }
+        catch (TimeZoneNotFoundException) { zone = TimeZoneInfo.FindSystemTimeZoneById("Africa/Cairo"); }
         return DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, zone).DateTime);
     }
 
