@@ -55,7 +55,7 @@ internal static class Wire
         // Only modes 1 and 2 are accepted.
         if (packet[0] is not 1 and not 2) throw new IOException("Invalid approval / إذن المشاركة غير صحيح");
         // The short form is just the mode byte, with empty limits, no audio and no ticket.
-        if (!includesResolution) return new(packet[0], Size.Empty, Size.Empty, false, null);
+        if (!includesResolution && !includesExtras) return new(packet[0], Size.Empty, Size.Empty, false, null);
         var minimum = new Size(BinaryPrimitives.ReadUInt16LittleEndian(packet.AsSpan(1)), BinaryPrimitives.ReadUInt16LittleEndian(packet.AsSpan(3)));
         var maximum = new Size(BinaryPrimitives.ReadUInt16LittleEndian(packet.AsSpan(5)), BinaryPrimitives.ReadUInt16LittleEndian(packet.AsSpan(7)));
         // Minimum must be at least 1x1 and no larger than maximum, and maximum may not exceed
