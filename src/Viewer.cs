@@ -412,15 +412,14 @@ sealed class Viewer : Form
         // Focus/deactivate/capture release can arrive during disposal.
         // Never enqueue after the UI object starts shutting down.
         if (screen.IsDisposed) return;
-        clickTimer.Stop();
-        pendingClick = null;
+        FlushClick();
         pressedButtons.Clear();
         sentButtons = 0;
         dragging = false;
         activeClick = null;
         screen.Capture = false;
         // All local press state is cleared before kind 7 and a kind 12 with an empty mask are
-        // sent.
+        // sent; the flushed click goes out ahead of them.
         Send(7);
         Send(12, detail: sentButtons);
     }

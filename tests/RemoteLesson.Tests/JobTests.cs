@@ -36,6 +36,31 @@ public class JobTests
     }
 
     [Fact]
+    public async Task HeldClickIsSentWhenTheViewerIsDeactivated()
+    {
+        var output = new MemoryStream();
+        Task writing;
+        using (var viewer = new Viewer(true, true, false, false, false, false, false, new Size(640, 360), new Size(1920, 1080), false))
+        {
+            writing = viewer.WriteInput(output, CancellationToken.None);
+            viewer.Show();
+            viewer.Display(Desktop.Capture(new Rectangle(0, 0, 320, 200), new Size(320, 200)));
+            var screen = viewer.Controls[0];
+            var center = (IntPtr)((screen.Height / 2 << 16) | screen.Width / 2);
+            // A single left click (WM_LBUTTONDOWN, WM_LBUTTONUP) is held for the double-click wait.
+            foreach (var message in new[] { 0x0201, 0x0202 })
+                typeof(Control).GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                    .Invoke(screen, [Message.Create(screen.Handle, message, IntPtr.Zero, center)]);
+            typeof(Form).GetMethod("OnDeactivate", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(viewer, [EventArgs.Empty]);
+        }
+        await writing.WaitAsync(TimeSpan.FromSeconds(5));
+        var kinds = output.ToArray().Where((_, i) => i % 9 == 0).ToList();
+        // The click (kind 9) goes out before the release (kind 7).
+        Assert.Contains((byte)9, kinds);
+        Assert.True(kinds.IndexOf(9) < kinds.IndexOf(7));
+    }
+
+    [Fact]
     public async Task SystemAudioWithoutWindowsAudioReportsFailure()
     {
         var queue = SystemAudio.CreateQueue();
