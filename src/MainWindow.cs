@@ -514,10 +514,9 @@ internal sealed class MainWindow : Form
                 await tls.ReadExactlyAsync(packet, token);
                 token.ThrowIfCancellationRequested();
                 var kind = packet[0];
-                // Resolution changes are accepted in view-only mode too. Kind 15 steps up and 16
-                // steps down.
-                if (kind is 15 or 16)
-                    resolution.Change(kind == 15 ? 1 : -1);
+                // Resolution changes are accepted in view-only mode too.
+                if (kind is Wire.IncreaseResolution or Wire.DecreaseResolution)
+                    resolution.Change(kind == Wire.IncreaseResolution ? 1 : -1);
                 else if (mode == 2)
                 {
                     if (kind is 11 or 13)

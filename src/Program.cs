@@ -30,7 +30,7 @@ static class Program {
         using var host = await Wire.Connect(invite.Server, useCode ? "HOSTCODE" : "HOST " + invite.Room, token);
         var code = useCode ? await SessionCode.ReadAssignment(host, token) : null;
         using var client = await Wire.Connect(invite.Server, code is null ? "JOIN " + invite.Room : "JOINCODE " + code, token);
-        await Wire.Expect(host, 71, token);
+        await Wire.Expect(host, (byte)'G', token);
         var hostHandshake = code is null ? Wire.OpenTls(host, invite.Secret, true, token, false) : SessionCode.OpenSecureSession(host, code, true, token, true);
         var clientHandshake = code is null ? Wire.OpenTls(client, invite.Secret, false, token, false) : SessionCode.OpenSecureSession(client, code, false, token, true);
         // Both handshakes must run at once, because each side waits on the other's messages.
@@ -103,7 +103,7 @@ static class Program {
         using var host = await Wire.Connect(endpoint, "HOSTCODE", token);
         var proper = await SessionCode.ReadAssignment(host, token);
         using var client = await Wire.Connect(endpoint, "JOINCODE " + proper, token);
-        await Wire.Expect(host, 71, token);
+        await Wire.Expect(host, (byte)'G', token);
         // The wrong code differs only in its first digit, so only the key exchange can reject it.
         var wrong = (proper[0] == '0' ? "1" : "0") + proper[1..];
         var first = SessionCode.OpenSecureSession(host, proper, true, token, true);

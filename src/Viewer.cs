@@ -140,8 +140,8 @@ sealed class Viewer : Form
                 resolutionBar.Controls.Add(audioButton);
             }
             resolutionBar.Controls.Add(sessionClock);
-            increaseResolution.Click += (_, _) => Send(15, optional: true);
-            decreaseResolution.Click += (_, _) => Send(16, optional: true);
+            increaseResolution.Click += (_, _) => Send(Wire.IncreaseResolution, optional: true);
+            decreaseResolution.Click += (_, _) => Send(Wire.DecreaseResolution, optional: true);
             topBar.Controls.Add(buttons);
             topBar.Controls.Add(resolutionBar);
             Controls.Add(topBar);
@@ -228,7 +228,7 @@ sealed class Viewer : Form
             if (!TryMapPoint(location, out int x, out int y))
                 return;
             lastMove = now;
-            Send(1, x, y, detail: 0x100 | sentButtons, optional: true);
+            Send(1, x, y, detail: Wire.PointerStatePresent | sentButtons, optional: true);
         };
         screen.Wheel += (_, e) =>
         {
@@ -331,9 +331,9 @@ sealed class Viewer : Form
     {
         MouseButtons buttons = MouseButtons;
         // Converts MouseButtons flags to the pointer-move mask: left 1, right 2, middle 4.
-        return (((int)buttons & 0x00100000) != 0 ? 1 : 0) |
-               (((int)buttons & 0x00200000) != 0 ? 2 : 0) |
-               (((int)buttons & 0x00400000) != 0 ? 4 : 0);
+        return ((buttons & MouseButtons.Left) != 0 ? 1 : 0) |
+               ((buttons & MouseButtons.Right) != 0 ? 2 : 0) |
+               ((buttons & MouseButtons.Middle) != 0 ? 4 : 0);
     }
 
     private void SyncButtons(int mask, Point? location = null)

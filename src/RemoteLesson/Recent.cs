@@ -25,7 +25,7 @@ internal sealed record ReconnectTicket(string Room, byte[] Secret) {
         UriBuilder builder = new(relay);
         // Trimming first means "/api" and "/api/" both become "/api/reconnect".
         builder.Path = builder.Path.TrimEnd('/') + "/reconnect";
-        builder.Query = "clicks=2&minimize=1&sharingWindow=1&confirm=1&clickReply=1&keyReply=1";
+        builder.Query = SessionCode.Options;
         return builder.Uri.AbsoluteUri;
     }
 }

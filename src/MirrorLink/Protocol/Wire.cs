@@ -30,7 +30,7 @@ internal static class Wire
     {
         // Layout: mode, four uint16 limits, then a flags byte and an optional 48-byte ticket. That
         // gives 9 bytes, 10 with extras, or 58 with a ticket.
-        var packet = new byte[includesExtras ? 10 + (reconnect == null ? 0 : 48) : 9];
+        var packet = new byte[includesExtras ? 10 + (reconnect == null ? 0 : ReconnectTicket.Bytes) : 9];
         if (includesExtras)
         {
             // Bit 0 means audio and bit 1 means a reconnect ticket follows. The reader uses bit 1
@@ -66,7 +66,7 @@ internal static class Wire
         ReconnectTicket? reconnect = null;
         if ((flags & 2) != 0)
         {
-            var ticket = new byte[48];
+            var ticket = new byte[ReconnectTicket.Bytes];
             // The ticket is read separately because its presence depends on the flags byte.
             await stream.ReadExactlyAsync(ticket, token);
             reconnect = ReconnectTicket.Parse(ticket);
