@@ -44,22 +44,22 @@ static class Program {
             var legacyApproval = await Wire.ReadApproval(viewerTls, false, token, false);
             if (legacyApproval.Mode != 1 || !legacyApproval.Maximum.IsEmpty) throw new InvalidDataException("Legacy approval mismatch");
         } else {
-            var lifecycle = new CaptureResolution(new Size(1920, 1080));
-            var baseline = lifecycle.Current;
-            lifecycle.Change(1);
-            if (lifecycle.Current != new Size(1720, 968)) throw new InvalidDataException("Resolution did not increase in one step");
-            lifecycle.Change(-1);
-            if (lifecycle.Current != baseline) throw new InvalidDataException("Resolution did not return to baseline");
-            lifecycle.Change(-1);
+            var resolution = new CaptureResolution(new Size(1920, 1080));
+            var baseline = resolution.Current;
+            resolution.Change(1);
+            if (resolution.Current != new Size(1720, 968)) throw new InvalidDataException("Resolution did not increase in one step");
+            resolution.Change(-1);
+            if (resolution.Current != baseline) throw new InvalidDataException("Resolution did not return to baseline");
+            resolution.Change(-1);
             // One step below baseline gives 1480 by 832.5. The height is checked within 0.5 so
             // either rounding passes.
-            if (lifecycle.Current.Width != 1480 || Math.Abs(lifecycle.Current.Height - 832.5) > 0.5) throw new InvalidDataException("Resolution did not decrease below baseline");
+            if (resolution.Current.Width != 1480 || Math.Abs(resolution.Current.Height - 832.5) > 0.5) throw new InvalidDataException("Resolution did not decrease below baseline");
             // Forty steps in either direction are enough to reach the clamp limits. The maximum
-            // must equal the starting 1920 by 1080.
-            for (var step = 0; step < 40; step++) lifecycle.Change(-1);
-            if (lifecycle.Current != lifecycle.Minimum) throw new InvalidDataException("Minimum resolution was not enforced");
-            for (var step = 0; step < 40; step++) lifecycle.Change(1);
-            if (lifecycle.Current != lifecycle.Maximum || lifecycle.Maximum != new Size(1920, 1080)) throw new InvalidDataException("Maximum resolution was not enforced");
+            // must equal the 1920 by 1080 screen.
+            for (var step = 0; step < 40; step++) resolution.Change(-1);
+            if (resolution.Current != resolution.Minimum) throw new InvalidDataException("Minimum resolution was not enforced");
+            for (var step = 0; step < 40; step++) resolution.Change(1);
+            if (resolution.Current != resolution.Maximum || resolution.Maximum != new Size(1920, 1080)) throw new InvalidDataException("Maximum resolution was not enforced");
             if (!hostTls.SupportsAudio || !viewerTls.SupportsAudio) throw new InvalidDataException("Audio and reconnect negotiation failed");
             // The read starts before approval is sent. It must still be pending after 100 ms,
             // which shows the viewer gets no data before the host approves.
@@ -67,9 +67,9 @@ static class Program {
             await Task.Delay(100, token);
             if (awaitingApproval.IsCompleted) throw new InvalidDataException("Peer received data before approval");
             var reconnect = ReconnectTicket.Create();
-            await Wire.WriteApproval(hostTls, 1, lifecycle.Minimum, lifecycle.Maximum, token, true, true, reconnect);
+            await Wire.WriteApproval(hostTls, 1, resolution.Minimum, resolution.Maximum, token, true, true, reconnect);
             var approval = await awaitingApproval;
-            if (approval.Mode != 1 || approval.Minimum != lifecycle.Minimum || approval.Maximum != lifecycle.Maximum || !approval.Audio || approval.Ticket?.Room != reconnect.Room || !approval.Ticket.Secret.AsSpan().SequenceEqual(reconnect.Secret)) throw new InvalidDataException("Approval, audio, or reconnect data mismatch");
+            if (approval.Mode != 1 || approval.Minimum != resolution.Minimum || approval.Maximum != resolution.Maximum || !approval.Audio || approval.Ticket?.Room != reconnect.Room || !approval.Ticket.Secret.AsSpan().SequenceEqual(reconnect.Secret)) throw new InvalidDataException("Approval, audio, or reconnect data mismatch");
             expectedAudio = System.Security.Cryptography.RandomNumberGenerator.GetBytes(1920);
             try {
                 // A second join with a used code must fail with the relay's "unavailable or
