@@ -501,9 +501,8 @@ internal sealed class MainWindow : Form
         // Capacity 512 bounds memory.
         var queue = System.Threading.Channels.Channel.CreateBounded<byte[]>(512);
         using var workerStop = CancellationTokenSource.CreateLinkedTokenSource(token);
-        var workerCancellation = workerStop.Token;
         var worker = mode == 2 ? StartDesktopInput(queue.Reader, tls, outbound,
-            new Progress<string>(feedback), workerCancellation) : Task.CompletedTask;
+            new Progress<string>(feedback), workerStop.Token) : Task.CompletedTask;
         try
         {
             while (!token.IsCancellationRequested)
@@ -657,11 +656,11 @@ internal sealed class MainWindow : Form
         // A normalized short code is tried first. Otherwise text containing '|' is parsed as an
         // invitation. Anything else is rejected.
         var shortCode = SessionCode.Normalize(invitation.Text);
-        var pair = shortCode is null
+        var invite = shortCode is null
             ? (invitation.Text.Contains('|') ? Invitation.Parse(invitation.Text)
                 : throw new FormatException("اكتب كودًا من ٦ أرقام | Enter a 6-digit code"))
             : new(CodeAddress, shortCode, []);
-        await JoinSession(pair, shortCode, reconnecting: false, token);
+        await JoinSession(invite, shortCode, reconnecting: false, token);
     }
 
     private async Task JoinSession(Invitation invite, string? code, bool reconnecting, CancellationToken token)
@@ -712,12 +711,12 @@ internal sealed class MainWindow : Form
         sessionClock.Start();
         status.Text = "الجلسة نشطة | Session active";
         var audio = permission.Audio ? SystemAudio.CreateQueue() : null;
-        var playbackEnded = new Progress<bool>(_ =>
+        IProgress<bool> playbackEnded = new Progress<bool>(_ =>
         {
             if (!viewer.IsDisposed) viewer.AudioUnavailable();
         });
         var playback = audio is null ? Task.CompletedTask
-            : SystemAudio.Play(audio.Reader, () => ((IProgress<bool>)playbackEnded).Report(true), session.Token);
+            : SystemAudio.Play(audio.Reader, () => playbackEnded.Report(true), session.Token);
         try
         {
             var receive = ReceiveImages(tls, viewer, audio?.Writer, session.Token);

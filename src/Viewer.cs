@@ -244,8 +244,7 @@ sealed class Viewer : Form
 
     private void ButtonDown(int button, Point location, bool completeClicks, bool doubleClick)
     {
-        Rectangle mapped = screen.ImageBounds;
-        if (!mapped.Contains(location) || !TryMapPoint(location, out int mappedX, out int mappedY))
+        if (!screen.ImageBounds.Contains(location) || !TryMapPoint(location, out int mappedX, out int mappedY))
             return;
         screen.Focus();
         // A repeated down for a button already held is ignored.
