@@ -465,7 +465,7 @@ internal sealed class MainWindow : Form
         Activate();
     }
 
-    /// <summary>Sends primary-screen images until cancellation, matching comparison.</summary>
+    /// <summary>Sends primary-screen images until cancellation, skipping unchanged ones.</summary>
     private static async Task SendImages(Stream tls, Rectangle bounds, CaptureResolution resolution,
         SemaphoreSlim outbound, CancellationToken token)
     {
@@ -552,7 +552,7 @@ internal sealed class MainWindow : Form
         }
     }
 
-    /// <summary>Runs device access on the only valid desktop interaction apartment.</summary>
+    /// <summary>Runs desktop input on its own STA thread with a message loop.</summary>
     private static Task StartDesktopInput(System.Threading.Channels.ChannelReader<byte[]> queue, Stream tls,
         SemaphoreSlim outbound, IProgress<string> feedback, CancellationToken token)
     {
@@ -736,7 +736,7 @@ internal sealed class MainWindow : Form
         }
     }
 
-    /// <summary>Connects directly when possible, otherwise through the relay.</summary>
+    /// <summary>Connects through the relay to the invitation's room, or to the code's.</summary>
     private static async Task<Stream> ConnectToPeer(Invitation invite, string? code, bool reconnecting, CancellationToken token)
     {
         try
@@ -749,7 +749,7 @@ internal sealed class MainWindow : Form
         }
     }
 
-    /// <summary>Receives screen and control authorization until the pair closes.</summary>
+    /// <summary>Receives frames, command results and audio until the session ends.</summary>
     private static async Task ReceiveImages(
         Stream tls, Viewer viewer, System.Threading.Channels.ChannelWriter<byte[]>? audio, CancellationToken token)
     {
@@ -821,7 +821,7 @@ internal sealed class MainWindow : Form
     /// <summary>Returns the hidden peer-only reconnect relay endpoint.</summary>
     private static string ReconnectAddress => ReconnectTicket.Address(RelayAddress ?? throw new InvalidOperationException("Relay address is missing"));
 
-    /// <summary>Stores a peer's successor ticket as its shareable reconnect launcher.</summary>
+    /// <summary>Remembers the reconnect ticket this machine gave its viewer.</summary>
     private void SetHostedPeer(ReconnectTicket ticket)
     {
         hostedPeer = new(ticket);
@@ -831,7 +831,7 @@ internal sealed class MainWindow : Form
             RegisterPresence();
     }
 
-    /// <summary>Stores the peer that gave this app a viewing certificate.</summary>
+    /// <summary>Remembers the reconnect ticket the sharer gave this machine.</summary>
     private void SetViewedPeer(ReconnectTicket ticket)
     {
         viewedPeer = new(ticket);
@@ -849,13 +849,13 @@ internal sealed class MainWindow : Form
             pending.Cancel();
     }
 
-    /// <summary>Cancels a pending certificate holder's reconnect wait, leaving shares intact.</summary>
+    /// <summary>Cancels the sharer's wait for a reconnect, leaving a running session intact.</summary>
     private void CancelReconnectWait() => CancelPending(ref reconnectWait);
 
     /// <summary>Cancels a host's relay presence registration while leaving a local share intact.</summary>
     private void CancelPresence() => CancelPending(ref presence);
 
-    /// <summary>Cancels availability monitoring for a certificate holder.</summary>
+    /// <summary>Cancels the viewer's availability checks of the last sharer.</summary>
     private void CancelPeerMonitor() => CancelPending(ref peerMonitor);
 
     /// <summary>Requests another session from a remembered authorized share.</summary>
@@ -937,7 +937,7 @@ internal sealed class MainWindow : Form
         }
     }
 
-    /// <summary>Shows availability of the peer that received this app's reconnect certificate.</summary>
+    /// <summary>Shows whether the sharer that gave this machine a reconnect ticket is available.</summary>
     private async Task MonitorPeer()
     {
         if (peerMonitor is not null || closing || locked

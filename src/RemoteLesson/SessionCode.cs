@@ -59,7 +59,7 @@ internal static class SessionCode {
             var round1 = participant.CreateRound1PayloadToSend();
             BigInteger[] p1 = round1.KnowledgeProofForX1, p2 = round1.KnowledgeProofForX2;
             // Wire order is Gx1, Gx2, then the two proof values for x1 and the two for x2. The
-            // reader above unpacks them in that order.
+            // reader, Read below, unpacks them in that order.
             await Write(stream, token, round1.Gx1, round1.Gx2, p1[0], p1[1],
                 p2[0], p2[1]);
             // 385 is 384 bytes for a 3072-bit group value plus the sign byte ToByteArray adds when
