@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.Text.Json;
 
 static class Program {
     [STAThread]

@@ -1,6 +1,4 @@
-using System.Security.Cryptography;
 using System.Drawing;
-using System.Text.Json;
 
 /// <summary>
 /// Audio defaults to off and Ticket to none when omitted.
