@@ -69,7 +69,7 @@ static class Program {
             await Wire.WriteApproval(hostTls, 1, resolution.Minimum, resolution.Maximum, token, true, true, reconnect);
             var approval = await awaitingApproval;
             if (approval.Mode != 1 || approval.Minimum != resolution.Minimum || approval.Maximum != resolution.Maximum || !approval.Audio || approval.Ticket?.Room != reconnect.Room || !approval.Ticket.Secret.AsSpan().SequenceEqual(reconnect.Secret)) throw new InvalidDataException("Approval, audio, or reconnect data mismatch");
-            expectedAudio = System.Security.Cryptography.RandomNumberGenerator.GetBytes(1920);
+            expectedAudio = System.Security.Cryptography.RandomNumberGenerator.GetBytes(Wire.AudioBytes);
             try {
                 // A second join with a used code must fail with the relay's "unavailable or
                 // expired" error. A successful connect, or any other error, fails the test.

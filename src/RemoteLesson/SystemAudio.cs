@@ -9,7 +9,7 @@ namespace RemoteLesson;
 /// of 48 kHz 16-bit stereo PCM.
 /// </summary>
 internal static class SystemAudio {
-    private const int PacketBytes = 1920;
+    private const int PacketBytes = Wire.AudioBytes;
     private static readonly WaveFormat Format = new(48000, 16, 2);
 
     /// <summary>Half a second of packets; when full, the oldest is dropped.</summary>

@@ -24,6 +24,10 @@ internal static class Wire
     /// length header can allocate.
     /// </summary>
     public const int MaxImage = 3 * 1024 * 1024;
+    /// <summary>
+    /// One audio packet after tag -2: 10 ms of 48 kHz 16-bit stereo PCM.
+    /// </summary>
+    public const int AudioBytes = 1920;
     public const byte IncreaseResolution = 15;
     public const byte DecreaseResolution = 16;
     public static Task WriteApproval(Stream stream, byte mode, Size minimum, Size maximum, CancellationToken token, bool includesExtras = false, bool audio = false, ReconnectTicket? reconnect = null)
@@ -174,7 +178,7 @@ internal static class Wire
     }
     public static Task SendAudio(Stream stream, byte[]? samples, CancellationToken token)
     {
-        // The reader consumes exactly 1920 bytes after tag -2, so samples must be that length.
+        // The reader consumes exactly AudioBytes after tag -2, so samples must be that length.
         // Null sends the bare -3 tag.
         var payload = new byte[4 + (samples?.Length ?? 0)];
         BinaryPrimitives.WriteInt32LittleEndian(payload, samples == null ? -3 : -2);
@@ -237,7 +241,6 @@ internal static class Wire
     public static async Task<byte[]> ReadFrame(Stream stream, CancellationToken token, Action<int, bool>? commandResult = null, Action<byte[]>? audio = null)
     {
         var header = new byte[4];
-        const int AudioBytes = 1920;
         int length;
         while (true)
         {
